@@ -1076,7 +1076,7 @@ namespace ImageCompressorUI
         /// Binary units with one decimal in the current culture. For example, 1536 gives "1.5 KB"
         /// and 1048576 gives "1.0 MB".
         /// </summary>
-        private static string FormatSize(long bytes)
+        internal static string FormatSize(long bytes)
         {
             if (bytes < 1024) return bytes + " B";
             if (bytes < 1024 * 1024) return (bytes / 1024.0).ToString("0.0") + " KB";

@@ -453,7 +453,7 @@ namespace ImageCompressorUI
             }
         }
 
-        private static void RunEncoder(string ffmpeg, string arguments)
+        internal static void RunEncoder(string ffmpeg, string arguments)
         {
             var start = new ProcessStartInfo(ffmpeg, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
             using (Process process = Process.Start(start))
