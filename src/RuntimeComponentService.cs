@@ -114,8 +114,8 @@ namespace ImageCompressorUI
         {
             var map = new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(baseDirectory, "ImageCompressorUI.exe.config") };
             KeyValueConfigurationCollection settings = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None).AppSettings.Settings;
-            string url = settings["FfmpegDownloadUrl"] == null ? null : settings["FfmpegDownloadUrl"].Value;
-            string sha256 = settings["FfmpegSha256"] == null ? null : settings["FfmpegSha256"].Value;
+            string url = settings["FfmpegDownloadUrl"]?.Value;
+            string sha256 = settings["FfmpegSha256"]?.Value;
             if (String.IsNullOrWhiteSpace(url) || String.IsNullOrWhiteSpace(sha256)) throw new InvalidOperationException("软件配置中没有组件下载地址或校验值。");
             Directory.CreateDirectory(cacheDirectory);
             string download = Path.Combine(cacheDirectory, ComponentFileName + ".download");
