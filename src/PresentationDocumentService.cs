@@ -179,7 +179,7 @@ namespace ImageCompressorUI
                         replacementParts[newPart] = outputPath;
                         result.ReencodedImages++;
                     }
-                    catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is IOException || e is InvalidDataException || e is System.Runtime.InteropServices.ExternalException || e is TimeoutException)
+                    catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is IOException || e is InvalidDataException || e is System.Runtime.InteropServices.ExternalException || e is TimeoutException || e is OutOfMemoryException)
                     {
                         Preserve(result, part, "处理失败，保留原图：" + e.Message);
                     }

@@ -15,8 +15,8 @@ namespace ImageCompressorUI.Tests
             + "<Default Extension=\"xml\" ContentType=\"application/xml\"/><Default Extension=\"png\" ContentType=\"image/png\"/><Default Extension=\"jpeg\" ContentType=\"image/jpeg\"/>{0}</Types>";
 
         /// <summary>
-        /// A one-slide package showing an opaque PNG, a transparent PNG and a JPEG; the layout
-        /// shows the opaque PNG too.
+        /// A one-slide package showing an opaque PNG, a transparent PNG, a JPEG and a PNG that
+        /// holds only its end chunk and cannot be decoded; the layout shows the opaque PNG too.
         /// </summary>
         private static Dictionary<string, byte[]> Parts(string directory)
         {
@@ -27,12 +27,13 @@ namespace ImageCompressorUI.Tests
                 ["ppt/presentation.xml"] = Xml("<p:presentation xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\"/>"),
                 ["ppt/_rels/presentation.xml.rels"] = Rels(Rel + "slide", "slides/slide1.xml"),
                 ["ppt/slides/slide1.xml"] = Xml("<p:sld xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\"/>"),
-                ["ppt/slides/_rels/slide1.xml.rels"] = Rels(Rel + "image", "../media/image1.png", Rel + "image", "../media/image2.png", Rel + "image", "../media/image3.jpeg", Rel + "slideLayout", "../slideLayouts/slideLayout1.xml"),
+                ["ppt/slides/_rels/slide1.xml.rels"] = Rels(Rel + "image", "../media/image1.png", Rel + "image", "../media/image2.png", Rel + "image", "../media/image3.jpeg", Rel + "image", "../media/image4.png", Rel + "slideLayout", "../slideLayouts/slideLayout1.xml"),
                 ["ppt/slideLayouts/slideLayout1.xml"] = Xml("<p:sldLayout xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\"/>"),
                 ["ppt/slideLayouts/_rels/slideLayout1.xml.rels"] = Rels(Rel + "image", "../media/image1.png"),
                 ["ppt/media/image1.png"] = File.ReadAllBytes(TestImages.Photo(directory, "image1.png")),
                 ["ppt/media/image2.png"] = File.ReadAllBytes(TestImages.Transparent(directory, "image2.png")),
-                ["ppt/media/image3.jpeg"] = File.ReadAllBytes(TestImages.Photo(directory, "image3.jpeg"))
+                ["ppt/media/image3.jpeg"] = File.ReadAllBytes(TestImages.Photo(directory, "image3.jpeg")),
+                ["ppt/media/image4.png"] = new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 0, 73, 69, 78, 68, 174, 66, 96, 130 }
             };
             return parts;
         }
@@ -78,7 +79,7 @@ namespace ImageCompressorUI.Tests
             {
                 window.Add(deck);
                 window.Execute();
-                Assert.Equal("已完成", window.Cell(0, 4));
+                Assert.Equal("完成 · 有提示", window.Cell(0, 4));
                 Assert.StartsWith("演示文稿完成：重新编码 ", window.Status);
                 string extracted = Window.TempDirectory();
                 using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(directory, "deck_compressed.pptx")))
@@ -89,7 +90,7 @@ namespace ImageCompressorUI.Tests
                     Assert.Contains("PartName=\"/ppt/media/image1_imagezip.jpg\"", System.Text.Encoding.UTF8.GetString(Read(zip, "[Content_Types].xml")));
                     foreach (string rels in new[] { "ppt/slides/_rels/slide1.xml.rels", "ppt/slideLayouts/_rels/slideLayout1.xml.rels" })
                         Assert.Contains("Target=\"../media/image1_imagezip.jpg\"", System.Text.Encoding.UTF8.GetString(Read(zip, rels)));
-                    foreach (string unchanged in new[] { "ppt/presentation.xml", "ppt/slides/slide1.xml", "_rels/.rels" })
+                    foreach (string unchanged in new[] { "ppt/presentation.xml", "ppt/slides/slide1.xml", "_rels/.rels", "ppt/media/image4.png" })
                         Assert.Equal(parts[unchanged], Read(zip, unchanged));
                 }
                 Assert.Equal(TestImages.PixelSize(Path.Combine(directory, "image1.png")), TestImages.PixelSize(Path.Combine(extracted, "image1.jpg")));
