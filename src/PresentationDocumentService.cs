@@ -117,9 +117,9 @@ namespace ImageCompressorUI
                     if (ext != ".png" && ext != ".jpg" && ext != ".jpeg" && ext != ".bmp" && ext != ".tif" && ext != ".tiff") { Preserve(result, part, "不支持的格式（动画/矢量等不转换）"); continue; }
                     if (colorKeyImages.Contains(part)) { Preserve(result, part, "使用透明色键效果，保留避免 JPG 破坏透明区域"); continue; }
                     string inputPath = Path.Combine(work, "input-" + index + ext);
-                    using (var source2 = entries[part].Open())
+                    using (var entryStream = entries[part].Open())
                     using (var file = File.Create(inputPath))
-                        source2.CopyTo(file);
+                        entryStream.CopyTo(file);
                     try
                     {
                         if (ext == ".png" && IsAnimatedPng(inputPath)) { Preserve(result, part, "APNG 动画不展开"); continue; }
@@ -134,9 +134,7 @@ namespace ImageCompressorUI
                             // The pixel count is multiplied as long so that width times height
                             // cannot overflow int before the limit is compared.
                             if ((long)width * height > 80000000L) { Preserve(result, part, "图片超过 8000 万像素安全限制"); continue; }
-                            System.Guid[] dimensions = img.FrameDimensionsList;
-                            Func<System.Guid, bool> hasFrames = id => img.GetFrameCount(new System.Drawing.Imaging.FrameDimension(id)) > 1;
-                            if (dimensions.Any(hasFrames)) { Preserve(result, part, "多帧图片不展开"); continue; }
+                            if (img.FrameDimensionsList.Any(id => img.GetFrameCount(new System.Drawing.Imaging.FrameDimension(id)) > 1)) { Preserve(result, part, "多帧图片不展开"); continue; }
                             if (img.PropertyIdList.Contains(0x0112) && BitConverter.ToUInt16(img.GetPropertyItem(0x0112).Value, 0) != 1) { Preserve(result, part, "含 EXIF 旋转方向，保留避免显示方向改变"); continue; }
                             if (img.PropertyIdList.Contains(0x8773)) { Preserve(result, part, "含 ICC 色彩配置，保留避免颜色管理变化"); continue; }
                         }
@@ -436,8 +434,8 @@ namespace ImageCompressorUI
                 // answer.
                 while (stream.Position + 12 <= stream.Length)
                 {
-                    byte[] l = reader.ReadBytes(4);
-                    uint length = ((uint)l[0] << 24) | ((uint)l[1] << 16) | ((uint)l[2] << 8) | l[3];
+                    byte[] lengthBytes = reader.ReadBytes(4);
+                    uint length = ((uint)lengthBytes[0] << 24) | ((uint)lengthBytes[1] << 16) | ((uint)lengthBytes[2] << 8) | lengthBytes[3];
                     string type = Encoding.ASCII.GetString(reader.ReadBytes(4));
                     // The animation control chunk is checked before the length, so APNG detection
                     // does not depend on the rest of the file being intact.
