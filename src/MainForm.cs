@@ -375,7 +375,7 @@ namespace ImageCompressorUI
                 string rejection = null;
                 // The rejection callback runs on the worker thread. The captured text is only read
                 // after the await, when it is back on the UI thread.
-                string found = await Task.Run(() => RuntimeComponentService.FindCompatible(
+                string candidate = await Task.Run(() => RuntimeComponentService.FindCompatible(
                     ComponentBaseDirectory,
                     ComponentCacheDirectory,
                     token,
@@ -384,7 +384,6 @@ namespace ImageCompressorUI
                 // case to the cancelled branch instead of treating a null result as "nothing
                 // found" and showing the consent dialog.
                 token.ThrowIfCancellationRequested();
-                string candidate = found;
                 if (candidate == null)
                 {
                     // A non-null ComponentConsent, ComponentPicker or ComponentInstaller replaces
@@ -430,7 +429,7 @@ namespace ImageCompressorUI
                     }
                     else
                     {
-                        update = RuntimePrompt;
+                        update = ReportComponentProgress;
                         candidate = ComponentInstaller != null
                             ? await Task.Run(() => ComponentInstaller(token, update))
                             : await Task.Run(() => RuntimeComponentService.Install(ComponentBaseDirectory, ComponentCacheDirectory, token, update));
@@ -506,7 +505,7 @@ namespace ImageCompressorUI
         /// <summary>
         /// Progress arrives from the install worker thread, so both labels are updated through Ui.
         /// </summary>
-        private void RuntimePrompt(RuntimeProgress progress)
+        private void ReportComponentProgress(RuntimeProgress progress)
         {
             Ui(() =>
             {
@@ -688,7 +687,6 @@ namespace ImageCompressorUI
                 }
                 else if (markdownPlan != null && File.Exists(job.InputPath)) target = Path.GetExtension(job.InputPath).TrimStart('.').ToUpperInvariant() + " · 保留";
                 string displayStatus = job.Status;
-                if (!String.IsNullOrWhiteSpace(job.ErrorMessage) && displayStatus == "失败") displayStatus = "失败";
                 int row = jobGrid.Rows.Add(
                     Path.GetFileName(job.InputPath),
                     presentationPath != null ? "自动检测" : (job.Info.IsSupported ? (job.Info.HasAlpha ? "是" : "否") : "—"),
@@ -800,7 +798,7 @@ namespace ImageCompressorUI
             // A Markdown document whose images are all outside the PNG/JPEG set only needs
             // File.Copy, so it can run in Smart mode without FFmpeg. Strict mode never asks for
             // the component here.
-            bool markdownNeedsComponent = markdownPlan != null && jobs.Any(CanUseJpeg);
+            bool markdownNeedsComponent = markdownPlan != null && jobs.Any(NeedsComponent);
             if (processingMode == ProcessingMode.Smart
                 && (String.IsNullOrWhiteSpace(ffmpegPath) || !File.Exists(ffmpegPath))
                 && (markdownPlan == null || markdownNeedsComponent))
@@ -1098,7 +1096,7 @@ namespace ImageCompressorUI
         /// True for supported PNG or JPEG images. These are the Markdown assets that go through the
         /// engine and so need FFmpeg.
         /// </summary>
-        private static bool CanUseJpeg(ImageJob job)
+        private static bool NeedsComponent(ImageJob job)
         {
             return job.Info.IsSupported && (job.Info.Kind == ImageKind.Png || job.Info.Kind == ImageKind.Jpeg);
         }
